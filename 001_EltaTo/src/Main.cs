@@ -1,0 +1,9 @@
+namespace EltaTo
+{
+	public class Main
+	{
+		public Main ()
+		{
+		}
+	}
+}

@@ -1,0 +1,9 @@
+public sealed class PreserveAttribute : System.Attribute
+{
+    public bool AllMembers;
+    public bool Conditional;
+
+    public PreserveAttribute()
+    {
+    }
+}

@@ -1,0 +1,22 @@
+[assembly:global::Android.Runtime.ResourceDesignerAttribute("EltaTo.Droid.Resource", IsApplication=true)]
+
+namespace EltaTo.Droid
+{
+	
+	
+	[global::System.CodeDom.Compiler.GeneratedCodeAttribute("Xamarin.Android.Build.Tasks", "13.2.2.120")]
+	public partial class Resource
+	{
+		public partial class Color
+		{
+			static Color()
+			{
+				global::Android.Runtime.ResourceIdManager.UpdateIdValues();
+			}
+			
+			private Color()
+			{
+			}
+		}
+	}
+}
