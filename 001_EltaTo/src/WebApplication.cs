@@ -140,7 +140,7 @@ namespace EltaTo
             // "aspirin+81".
             searchString = WebUtility.UrlEncode(searchString.Trim());
             var searchUrl = Managers.ConfigurationManager.Current.Config.Api.SearchWeb;
-            return GetUrl("/" + searchUrl.Url + "?" + searchUrl.Parameter + "=" + searchString);
+            return GetUrl(searchUrl.Url + "?" + searchUrl.Parameter + "=" + searchString);
         }
 
         public static string GetRedirectUrl(string url)

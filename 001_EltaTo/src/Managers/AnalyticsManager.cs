@@ -119,7 +119,7 @@ namespace EltaTo.Managers
             LogManager.Current.Log($"App Exception {exception} {fatalStr}", true);
         }
 
-        public static void TrackAppException(Exception exception, bool isFatal)
+        public static void TrackAppException(Exception exception, bool isFatal = false)
         {
             Settings.Current.UpdateUserInfo();
             if (Current.Service != null)

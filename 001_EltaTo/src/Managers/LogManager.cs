@@ -99,7 +99,7 @@ namespace EltaTo.Managers
             _isDirty = true;
         }
 
-        public void Log(string description, bool isError)
+        public void Log(string description, bool isError = false)
         {
             Log(description, isError, DateTime.Now);
         }

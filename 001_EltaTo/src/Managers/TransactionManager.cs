@@ -239,7 +239,7 @@ namespace EltaTo.Managers
                     root.SetProperty(apiTransactionConfig.OSParameter, (int)os.Value);
                     root.SetProperty(apiUserConfig.UserGuidValueMap, userGuid);
 
-                    LogManager.Current.Log("Restore previous transaction by GUID {userGuid}");
+                    LogManager.Current.Log($"Restore previous transaction by GUID {userGuid}");
                     try
                     {
                         // A null response counts as an empty object, so a missing transactions
