@@ -166,7 +166,7 @@ namespace EltaTo.Droid
 
         private void PrintDiscountCard_Click(object sender, EventArgs e)
         {
-            AnalyticsManager.TrackAppEvent(new AnalyticEvent(AnalyticEvent.Category.PrintDiscountCardClick));
+            AnalyticsManager.TrackAppEvent(new AnalyticEvent(AnalyticEvent.Category.More_Print));
 
             var printManager = (PrintManager) GetSystemService(PrintService);
             // Printing uses the card page loaded in the WebView, so what is printed matches what
@@ -263,7 +263,7 @@ namespace EltaTo.Droid
             {
                 _spinner.Visibility = ViewStates.Visible;
 
-                AnalyticsManager.TrackAppEvent(new AnalyticEvent(AnalyticEvent.Category.StartSearchPharmacy, postalCode));
+                AnalyticsManager.TrackAppEvent(new AnalyticEvent(AnalyticEvent.Category.Search_Pharmacy_Entered, postalCode));
 
                 _markers = new List<Marker>();
 
@@ -389,14 +389,14 @@ namespace EltaTo.Droid
             {
                 case Android.Resource.Id.Home:
                     {
-                        AnalyticsManager.TrackAppEvent(new AnalyticEvent(AnalyticEvent.Category.CloseDiscountCardClick));
+                        AnalyticsManager.TrackAppEvent(new AnalyticEvent(AnalyticEvent.Category.Navigation_Back));
                         CloseActivity();
                     }
 
                     return true;
                 case Resource.Id.menuSettings:
                     {
-                        AnalyticsManager.TrackAppEvent(new AnalyticEvent(AnalyticEvent.Category.SettingsClick));
+                        AnalyticsManager.TrackAppEvent(new AnalyticEvent(AnalyticEvent.Category.TopBar_Settings));
                         var intent = new Intent(this, typeof(SettingsActivity));
                         StartActivityForResult(intent, 1);
                     }
@@ -516,7 +516,7 @@ namespace EltaTo.Droid
 
         public async Task ChangeLocation(Android.Locations.Location location)
         {
-            AnalyticsManager.TrackAppEvent(new AnalyticEvent(AnalyticEvent.Category.ChangeLocationFromMap));
+            AnalyticsManager.TrackAppEvent(new AnalyticEvent(AnalyticEvent.Category.Search_Pharmacy_Location));
 
             _spinner.Visibility = ViewStates.Visible;
             _markers = new List<Marker>();

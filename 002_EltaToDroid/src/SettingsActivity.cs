@@ -20,6 +20,7 @@ using Xamarin.Essentials;
 using ActionBarDrawerToggle = AndroidX.AppCompat.App.ActionBarDrawerToggle;
 using AlertDialog = AndroidX.AppCompat.App.AlertDialog;
 using Settings = EltaTo.Managers.Settings;
+using FeedbackManager = EltaTo.Droid.Managers.FeedbackManager;
 
 namespace EltaTo.Droid
 {
@@ -272,7 +273,7 @@ namespace EltaTo.Droid
 					{
 						case Settings.SettingAction.CLEAR_HISTORY:
 
-							AnalyticsManager.TrackAppEvent(new AnalyticEvent(AnalyticEvent.Category.HISTORY_CLEARED));
+							AnalyticsManager.TrackAppEvent(new AnalyticEvent(AnalyticEvent.Category.Profile_ClearHistory));
 							Settings.Current.ClearHistory();
 							alert.SetMessage(GetString(Resource.String.historyCleared));
 
@@ -294,7 +295,7 @@ namespace EltaTo.Droid
 						
 						case Settings.SettingAction.LOGOUT:
 
-							AnalyticsManager.TrackAppEvent(new AnalyticEvent(AnalyticEvent.Category.ACCOUNT_LOGOUT));
+							AnalyticsManager.TrackAppEvent(new AnalyticEvent(AnalyticEvent.Category.SignOut));
 							Settings.Current.Logout();
 							alert.SetMessage(GetString(Resource.String.loginOff));
 							
@@ -316,7 +317,7 @@ namespace EltaTo.Droid
 
 						case Settings.SettingAction.UPDATE_LOCATION:
 
-							AnalyticsManager.TrackAppEvent(new AnalyticEvent(AnalyticEvent.Category.NOTIFICATIONS_ACTIONED));
+							AnalyticsManager.TrackAppEvent(new AnalyticEvent(AnalyticEvent.Category.Profile_Notification_Settings));
 
 							// This case sets its own title and buttons. It only reports
 							// notification handling, and its Settings button opens this package's
@@ -413,7 +414,7 @@ namespace EltaTo.Droid
 		protected override void OnActivityResult(int requestCode, Result resultCode, Intent data)
 		{
 			//PIN number
-			if (requestCode == (int)Screen.PIN)
+			if (requestCode == (int)UIDestinationType.Lock)
 			{
 				var settings = Settings.Current;
 				// Assumes the PIN screen always returns an intent; a null data would throw here.

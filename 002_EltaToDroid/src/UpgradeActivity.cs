@@ -165,7 +165,7 @@ namespace EltaTo.Droid
 		{
 			try
 			{
-				AnalyticsManager.TrackAppEvent(new AnalyticEvent(AnalyticEvent.Category.PRODUCT_PURCHASE, productId));
+				AnalyticsManager.TrackAppEvent(new AnalyticEvent(AnalyticEvent.Category.Upgrade_Purchase, productId));
 				
 				// The device's Android ID is passed with the purchase as the buyer identifier.
 				string uuid = Android.Provider.Settings.Secure.GetString(ContentResolver, Android.Provider.Settings.Secure.AndroidId);
@@ -266,7 +266,7 @@ namespace EltaTo.Droid
 
 			try
 			{
-				AnalyticsManager.TrackAppEvent(new AnalyticEvent(AnalyticEvent.Category.PRODUCT_PURCHASE_COMPLETE, product.ProductId));
+				AnalyticsManager.TrackAppEvent(new AnalyticEvent(AnalyticEvent.Category.Upgrade_Purchase_Success, product.ProductId));
 			}
 			catch (Exception){}
 

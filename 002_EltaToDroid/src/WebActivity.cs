@@ -231,7 +231,7 @@ namespace EltaTo.Droid
 			switch (item.ItemId)
 			{
 				case Android.Resource.Id.Home:
-					AnalyticsManager.TrackAppEvent(new AnalyticEvent(AnalyticEvent.Category.WebNavClose));
+					AnalyticsManager.TrackAppEvent(new AnalyticEvent(AnalyticEvent.Category.TopBar_Home));
 					CloseActivity();
 					return true;
 
@@ -244,7 +244,7 @@ namespace EltaTo.Droid
 					return true;
 
 				case Resource.Id.menu_refresh:
-					AnalyticsManager.TrackAppEvent(new AnalyticEvent(AnalyticEvent.Category.WebNavRefresh));
+					AnalyticsManager.TrackAppEvent(new AnalyticEvent(AnalyticEvent.Category.More_Refresh));
 					CurrentWebView.Reload();
 					return true;
 
@@ -253,13 +253,13 @@ namespace EltaTo.Droid
 					return true;
 
 				case Resource.Id.menu_settings:
-					AnalyticsManager.TrackAppEvent(new AnalyticEvent(AnalyticEvent.Category.NavigateSettings));
+					AnalyticsManager.TrackAppEvent(new AnalyticEvent(AnalyticEvent.Category.TopBar_Settings));
 					var intent = new Intent(this, typeof(SettingsActivity));
 					StartActivityForResult(intent, 1);
 					break;
 
 				case Resource.Id.menu_share:
-					AnalyticsManager.TrackAppEvent(new AnalyticEvent(AnalyticEvent.Category.InContentShare));
+					AnalyticsManager.TrackAppEvent(new AnalyticEvent(AnalyticEvent.Category.More_Share));
 					ShareTextRequest request = new ShareTextRequest
 					{
 						Text = CurrentWebView.Title,
@@ -295,7 +295,7 @@ namespace EltaTo.Droid
 
 		private void ShareTargetSelected(object sender, AndroidX.AppCompat.Widget.ShareActionProvider.ShareTargetSelectedEventArgs e)
 		{
-			AnalyticsManager.TrackAppEvent(new AnalyticEvent(AnalyticEvent.Category.InContentShare, e.Intent?.Component?.PackageName));
+			AnalyticsManager.TrackAppEvent(new AnalyticEvent(AnalyticEvent.Category.More_Share, e.Intent?.Component?.PackageName));
 		}
 
 		protected override void OnActivityResult(int requestCode, Result resultCode, Android.Content.Intent data)
@@ -305,7 +305,7 @@ namespace EltaTo.Droid
 				var url = data.GetStringExtra("url");
 				if (!url.IsEmpty())
 				{
-					ShowWebNavBar(WebApplication.UrlIsRensaRen(url));
+					ShowWebNavBar(WebApplication.UrlIsDrugsCom(url));
 					SetUrl(url);
 				}
 			}
@@ -341,7 +341,7 @@ namespace EltaTo.Droid
 				}
 				else
 				{
-					AnalyticsManager.TrackAppEvent(new AnalyticEvent(AnalyticEvent.Category.WebPhysicalReturn));
+					AnalyticsManager.TrackAppEvent(new AnalyticEvent(AnalyticEvent.Category.Navigation_Back));
 					CloseActivity();
 				}
 				return true;
@@ -376,7 +376,7 @@ namespace EltaTo.Droid
 		
 		public void Print(GalmerexPrintDocumentAdapter.CompletionEventHandler completionHandler)
 		{
-			AnalyticsManager.TrackAppEvent(new AnalyticEvent(AnalyticEvent.Category.WebNavPrint));
+			AnalyticsManager.TrackAppEvent(new AnalyticEvent(AnalyticEvent.Category.More_Print));
 			var printManager = (Android.Print.PrintManager) GetSystemService(Context.PrintService);
 			var printAdapter = new GalmerexPrintDocumentAdapter(CurrentWebView, completionHandler);
 			string jobName = CurrentWebView.Title;
@@ -410,7 +410,7 @@ namespace EltaTo.Droid
 				DateTime expires = DateTime.Now.AddYears(10).ToUniversalTime();
 
 				// set the cookies if they do not already exist
-				if (WebApplication.UrlIsRensaRen(url))
+				if (WebApplication.UrlIsDrugsCom(url))
 				{
 					if (!contentManager.IsAppSrcCookieSetForUrl())
 					{
@@ -488,7 +488,7 @@ namespace EltaTo.Droid
 
 		public void LaunchBrowser(string url)
 		{
-			AnalyticsManager.TrackAppEvent(new AnalyticEvent(AnalyticEvent.Category.BrowserLaunch));
+			AnalyticsManager.TrackAppEvent(new AnalyticEvent(AnalyticEvent.Category.Load_Browser));
 			var intent = new Intent(Intent.ActionView, Android.Net.Uri.Parse(url));
 
 			try
@@ -537,7 +537,7 @@ namespace EltaTo.Droid
 					{
 						maxUrl = CurrentWebView?.Url;
 					}
-					AnalyticsManager.TrackAppEvent(new AnalyticEvent(AnalyticEvent.Category.MemoryWarningConditionMetLow, maxUrl));
+					AnalyticsManager.TrackAppEvent(new AnalyticEvent(AnalyticEvent.Category.Warning_Memory, maxUrl));
 				}
 				catch (Exception exp)
 				{

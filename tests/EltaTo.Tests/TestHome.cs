@@ -1,9 +1,6 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
-using System.Net;
 using System.Runtime.CompilerServices;
-using EltaTo.Interfaces;
 using EltaTo.Managers;
 using Xunit;
 
@@ -24,22 +21,13 @@ namespace EltaTo.Tests
         {
             Folder = Path.Combine(Path.GetTempPath(), "eltato-tests-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(Folder);
+            AppDomain.CurrentDomain.ProcessExit += (s, e) => { try { Directory.Delete(Folder, true); } catch (IOException) { } };
             Environment.SetEnvironmentVariable("HOME", Folder);
             Directory.CreateDirectory(Environment.GetFolderPath(Environment.SpecialFolder.Personal, Environment.SpecialFolderOption.DoNotVerify));
-            Settings.Current.ContentManager ??= new FolderContentManager();
+            // The app's temp folder is its own cache, which clearing content empties.
+            Directory.CreateDirectory(Path.Combine(Folder, "tmp"));
+            Environment.SetEnvironmentVariable("TMPDIR", Path.Combine(Folder, "tmp"));
+            Settings.Current.ContentManager ??= new EltaTo.Droid.Managers.ContentManager();
         }
-    }
-
-    /// <summary>Files in the test home; no cookies. Used until a test needs the app's own.</summary>
-    class FolderContentManager : IContentManager
-    {
-        public string GetLocalFilePath(string filename) => Path.Combine(TestHome.Folder, filename);
-        public string GetCookieValue(string key) => null;
-        public List<Cookie> GetCookies() => new List<Cookie>();
-        public void ClearContent() { }
-        public void Logout() { }
-        public bool IsAppSrcCookieSetForUrl() => false;
-        public bool IsAppVersionCookieSetForUrl() => false;
-        public void AddCookie(string name, string value, DateTime expires, bool isSecure) { }
     }
 }

@@ -7,6 +7,14 @@ namespace EltaTo.Droid.Extensions
 {
     public static class PurchaseExtension
     {
+        /// <summary>
+        /// The product's price as a number; the store gives it in millionths.
+        /// </summary>
+        public static decimal GetPrice (this InAppBillingProduct product)
+        {
+            return product.MicrosPrice / 1000000m;
+        }
+
         public static DateTime PurchaseDate (this InAppBillingPurchase purchase)
         {
             // Ticks are counted in 100 ns units but are added here as milliseconds from EPOCH.

@@ -52,7 +52,7 @@ namespace EltaTo.Droid.Managers
 			get
 			{
 				List<Cookie> cookies = new List<Cookie>();
-				string url = "https://.rensaren";
+				string url = "https://.medref.example";
 
 				string[] tempCookies = CurrentCookieManager.GetCookie(url)?.Split(';');
 				if (tempCookies != null)
@@ -64,7 +64,7 @@ namespace EltaTo.Droid.Managers
 						{
 							Name = cookieNameValue[0].Trim(),
 							Value = WebUtility.UrlEncode(cookieNameValue[1].Trim()),
-							Domain = ".rensaren",
+							Domain = ".medref.example",
 							Expires = DateTime.Now.AddDays(1)
 						});
 					}
@@ -102,7 +102,7 @@ namespace EltaTo.Droid.Managers
 		/// <param name="expires"></param>
 		public void AddCookie(string name, string value, DateTime expires, bool isSecure)
 		{
-			var cookie = new System.Net.Cookie() { Name = name, Value = value, Expires = expires, Path = "/", Version = 0, Domain = ".rensaren"};
+			var cookie = new System.Net.Cookie() { Name = name, Value = value, Expires = expires, Path = "/", Version = 0, Domain = ".medref.example"};
 			AddCookie(cookie);
 		}
 

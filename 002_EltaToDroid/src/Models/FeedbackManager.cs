@@ -51,7 +51,7 @@ namespace EltaTo.Droid.Models
 
         static void PresentMailController(string title, Activity context)
         {
-            var emailDest = Managers.ConfigurationManager.Current.Config.Contact.Email;
+            var emailDest = EltaTo.Managers.ConfigurationManager.Current.Config.Contact.Email;
 
             Intent intent = new Intent (Intent.ActionSend);
             intent.SetType("text/html");

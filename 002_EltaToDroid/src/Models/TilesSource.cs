@@ -136,13 +136,13 @@ namespace EltaTo.Droid.Models
                 // so later calls skip FindViewById.
                 convertView = _rootView.LayoutInflater.Inflate(Resource.Layout.list_tile, parent, false);
                 var tileDescription = convertView.FindViewById<TextView>(Resource.Id.TileDescription);
-                var tileImage = convertView.FindViewById<ImageView>(Resource.Id.TileImage);
+                var tileImageView = convertView.FindViewById<ImageView>(Resource.Id.TileImage);
                 var tileNewIcon = convertView.FindViewById<ImageView>(Resource.Id.TileNewIcon);
 
                 tileViewHolder = new TileViewHolder
                 {
                     TileDescription = tileDescription,
-                    TileImage = tileImage,
+                    TileImage = tileImageView,
                     TileNewIcon = tileNewIcon
                 };
 

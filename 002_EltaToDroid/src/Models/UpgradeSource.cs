@@ -267,7 +267,7 @@ namespace EltaTo.Droid.Models
                 // Special item - Restore Products
                 else if (entry.IsUpgrade == true)
                 {
-                    AnalyticsManager.TrackAppEvent(new AnalyticEvent(AnalyticEvent.Category.RestoredUpgrades));
+                    AnalyticsManager.TrackAppEvent(new AnalyticEvent(AnalyticEvent.Category.Upgrade_Restore));
 
                     _upgradeActivity.Loading(true);
                     // Purchases are restored using the device's Android ID as the user id.

@@ -73,7 +73,7 @@ namespace EltaTo.Droid.Notifications
                 Android.Util.Log.Debug("GalmerexGcmListenerService", $"Data: {message.Data.ToString()}");
 
                 AnalyticsManager.TrackAppEvent(
-                        new AnalyticEvent(AnalyticEvent.Category.Notification, msg.Title));
+                        new AnalyticEvent(AnalyticEvent.Category.Notifications_Remote, msg.Title));
 
                 SendNotification(msg);
             }

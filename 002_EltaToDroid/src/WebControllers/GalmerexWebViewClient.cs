@@ -87,7 +87,7 @@ namespace EltaTo.Droid.WebControllers
 				return true;
 			}
 
-			if (WebApplication.UrlIsRensaRen(url) || WebApplication.UrlDisplayInApp(url))
+			if (WebApplication.UrlIsDrugsCom(url) || WebApplication.UrlDisplayInApp(url))
 			{
 				if (!WebApplication.UrlDisplayInBrowser(url))
 				{
@@ -217,7 +217,7 @@ namespace EltaTo.Droid.WebControllers
 
 			_activity.FailedUrl = failingUrl;
 			AnalyticsManager.TrackAppEvent(
-				new AnalyticEvent(AnalyticEvent.Category.WebNetworkError));
+				new AnalyticEvent(AnalyticEvent.Category.Load_Offline));
 			view.LoadUrl("file:///android_asset/offline.html");
 		}
 
@@ -241,7 +241,7 @@ namespace EltaTo.Droid.WebControllers
 					try
 					{
 						AnalyticsManager.TrackAppEvent(
-							new AnalyticEvent(AnalyticEvent.Category.WebNetworkErrorCachedLoad));
+							new AnalyticEvent(AnalyticEvent.Category.Load_Cache));
 						var offlineContent = File.ReadAllText(path);
 
 						view.LoadDataWithBaseURL(url, offlineContent, "text/html", "utf-8", null);

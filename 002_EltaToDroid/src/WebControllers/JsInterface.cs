@@ -56,7 +56,7 @@ namespace EltaTo.Droid.WebControllers
                         }
                         else
                         {
-                            AnalyticsManager.TrackAppEvent(new AnalyticEvent(AnalyticEvent.Category.RetryButtonPressed));
+                            AnalyticsManager.TrackAppEvent(new AnalyticEvent(AnalyticEvent.Category.Load_Offline_Ignore));
                             webActivity?.SetUrl(returnUrl);
                         }
                     });
@@ -72,7 +72,7 @@ namespace EltaTo.Droid.WebControllers
             {
                 webActivity?.RunOnUiThread(() =>
                 {
-                    var _ = FeedbackManager.ReportProblem(webActivity);
+                    FeedbackManager.ReportProblem(webActivity);
                 });
             }
         }
@@ -141,11 +141,11 @@ namespace EltaTo.Droid.WebControllers
             if (_webView == null || shareUrl.IsEmpty()) return;
             if(shareUrl.Contains("://"))
             {
-                if (!WebApplication.UrlIsRensaRen(shareUrl)) return;
+                if (!WebApplication.UrlIsDrugsCom(shareUrl)) return;
             }
             else
             {
-                shareUrl = "https://www.medsite.example" + shareUrl;
+                shareUrl = WebApplication.GetUrl(shareUrl);
             }
             _webView.ShareUrl = shareUrl;
         }
