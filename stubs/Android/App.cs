@@ -67,6 +67,7 @@ namespace Android.App
         Intent _resultData;
         Window _window;
         internal IMenu Menu;
+        public IMenu OptionsMenu => Menu;
 
         public Intent Intent { get; set; } = new Intent();
         public bool IsFinishing { get; private set; }

@@ -28,7 +28,7 @@ namespace Android
 
         public static List<Activity> Activities { get; } = new List<Activity>();
         public static Activity Current => Activities.LastOrDefault();
-        public static AlertDialog Dialog { get; internal set; }
+        public static AlertDialog Dialog { get; set; }
 
         public static List<Intent> SentIntents { get; } = new List<Intent>();
         public static List<string> Toasts { get; } = new List<string>();

@@ -276,6 +276,7 @@ namespace AndroidX.Fragment.App
     {
         readonly Dictionary<int, Fragment> _fragments = new Dictionary<int, Fragment>();
         internal void Add(int id, Fragment fragment) => _fragments[id] = fragment;
+        public IEnumerable<Fragment> Fragments => _fragments.Values;
         public Fragment FindFragmentById(int id) => _fragments.TryGetValue(id, out var fragment) ? fragment : null;
     }
 }

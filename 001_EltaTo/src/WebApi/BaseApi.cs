@@ -90,7 +90,9 @@ namespace EltaTo.WebApi
             {
                 cookieBuilder.Append(SessionHashCookie);
             }
-            message.Headers.Add("Cookie", cookieBuilder.ToString());
+            // An empty Cookie header is rejected, which would fail the request before it is sent.
+            if (cookieBuilder.Length > 0)
+                message.Headers.Add("Cookie", cookieBuilder.ToString());
         }
 
         // post and receive a string
