@@ -76,7 +76,8 @@ static string Do(string[] words)
             return ok ? null : "nothing happens";
         case "menu":
             var menuId = Arg(words, 1) == "home" ? Android.Resource.Id.Home : Phone.IdOf("Id", Arg(words, 1));
-            return activity.SelectMenuItem(menuId) ? null : "nothing happens";
+            activity.SelectMenuItem(menuId);
+            return null;
         case "dialog":
             return Dialog().Tap(Arg(words, 1)) ? null : "no such button";
         case "back":

@@ -112,6 +112,7 @@ namespace Android.Webkit
             if (url.StartsWith("javascript:"))
             {
                 JavascriptCalls.Add(url.Substring("javascript:".Length));
+                Phone.Say("[page] " + url);
                 return;
             }
             Navigate(url, null);

@@ -29,8 +29,15 @@ namespace EltaTo.Tests
             });
             Phone.Start(new MainApplication(IntPtr.Zero, JniHandleOwnership.DoNotTransfer));
             Assert.True(MainApplication.Initialization.Wait(TimeSpan.FromSeconds(20)));
-            Assert.True(Phone.WaitFor(() => Phone.Current is MainActivity));
-            return (MainActivity)Phone.Current;
+            Assert.True(Phone.WaitFor(() => Phone.Current is MainActivity || Phone.Current is LockActivity));
+            return Phone.Activities.OfType<MainActivity>().Last();
+        }
+
+        /// <summary>Asks the user API again, after any question already on its way.</summary>
+        public static void RefreshUser()
+        {
+            Assert.True(Settings.Current.UpdateUserInfo().Wait(10000));
+            Assert.True(Settings.Current.UpdateUserInfo().Wait(10000));
         }
 
         public static T Screen<T>() where T : Android.App.Activity

@@ -139,14 +139,14 @@ namespace EltaTo.Tests
         }
 
         [Fact]
-        public async Task UserInfo_FromTheSessionCookie_FillsUserAndAnalyticsData_AndWithoutItLoggedOut()
+        public void UserInfo_FromTheSessionCookie_FillsUserAndAnalyticsData_AndWithoutItLoggedOut()
         {
             var settings = Settings.Current;
             var sessionName = ConfigurationManager.Current.Config.CookieNames.UserSession;
             try
             {
                 settings.ContentManager.AddCookie(sessionName, "3f1c9a7e5b2d4c6a8e0f1a2b3c4d5e6f", DateTime.Now.AddDays(1), false);
-                await settings.UpdateUserInfo();
+                App.RefreshUser();
 
                 Assert.True(settings.IsLoggedIn);
                 Assert.Equal(1001, settings.UserId);
@@ -158,7 +158,7 @@ namespace EltaTo.Tests
                 Assert.Equal("12", AnalyticsManager.AnalyticsUserData[6]);
 
                 settings.ContentManager.Logout();
-                await settings.UpdateUserInfo();
+                App.RefreshUser();
                 Assert.False(settings.IsLoggedIn);
                 Assert.Null(settings.UserId);
                 Assert.Equal("False", AnalyticsManager.AnalyticsUserData[1]);
@@ -169,7 +169,7 @@ namespace EltaTo.Tests
                 settings.ContentManager.Logout();
                 settings.IsProfessional = false;
                 settings.IsProfessionalSet = false;
-                await settings.UpdateUserInfo();
+                App.RefreshUser();
             }
         }
     }
