@@ -68,6 +68,8 @@ namespace EltaTo.Tests
         [Fact]
         public void Start_ReachesHomeWithTheTilesInConsumerOrder()
         {
+            Settings.Current.IsProfessional = false;
+            Settings.Current.IsProfessionalSet = false;
             var home = App.Start();
             var tiles = App.View<GridView>(Resource.Id.tilesGrid);
             var expected = Settings.Current.WebApplications.OrderBy(t => t.OrdinalConsumer).Select(t => t.Label.Replace("\r\n", Environment.NewLine));

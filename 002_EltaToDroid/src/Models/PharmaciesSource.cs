@@ -128,7 +128,7 @@ namespace EltaTo.Droid.Models
                 holder.Address.Text = result.Address;
                 // Formats to at most two decimals with the unit, for example 1.5 becomes "1.5
                 // mi.".
-                holder.Distance.Text = result.DistanceInMiles.ToString("0.## mi.");
+                holder.Distance.Text = result.DistanceInMiles.ToString("0.## 'mi.'");
                 holder.Phone.Text = $"Ph: {result.Phone}";
                 // The position is kept on the view so the shared click handler can find the
                 // matching result.
