@@ -33,6 +33,16 @@ namespace EltaTo.Tests
             return Phone.Activities.OfType<MainActivity>().Last();
         }
 
+        /// <summary>Leaves the device with no receipts and no purchases, as a new install has.</summary>
+        public static void ForgetPurchases()
+        {
+            EltaTo.DataLayer.LanritroDatabaseAsync.Current.Delete<TransactionReceipt>().Wait();
+            TransactionManager.Current.Receipts.Clear();
+            EltaTo.Droid.Managers.PurchaseManager.Current.PurchasedProducts.Clear();
+            EltaTo.Droid.Managers.PurchaseManager.Current.AvailableProducts = null;
+            Settings.Current.CheckAdFree();
+        }
+
         /// <summary>Asks the user API again, after any question already on its way.</summary>
         public static void RefreshUser()
         {

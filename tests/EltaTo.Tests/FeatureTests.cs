@@ -30,6 +30,7 @@ namespace EltaTo.Tests
         [Fact]
         public void Upgrade_ListsTheStoreProductsTheConfigurationNames_AndAPurchaseAnswersUnpaid()
         {
+            App.ForgetPurchases();
             Open<UpgradeActivity>(EltaTo.Constants.APP_UPGRADE_URL);
             var list = App.View<ListView>(Resource.Id.upgradeList);
             Assert.True(Phone.WaitFor(() => list.RowCount > 0));
@@ -66,11 +67,7 @@ namespace EltaTo.Tests
             finally
             {
                 SiteServer.Transactions.TryRemove(id, out _);
-                LanritroDatabaseAsync.Current.Delete<TransactionReceipt>().Wait();
-                TransactionManager.Current.Receipts.Clear();
-                PurchaseManager.Current.PurchasedProducts.Clear();
-                PurchaseManager.Current.AvailableProducts = null;
-                Settings.Current.CheckAdFree();
+                App.ForgetPurchases();
             }
         }
 
@@ -145,9 +142,8 @@ namespace EltaTo.Tests
             finally
             {
                 Settings.Current.Logout();
-                LanritroDatabaseAsync.Current.Delete<TransactionReceipt>().Wait();
-                TransactionManager.Current.Receipts.Clear();
-                Settings.Current.CheckAdFree();
+                SiteServer.Transactions.TryRemove(receipt.TransactionId, out _);
+                App.ForgetPurchases();
             }
         }
 

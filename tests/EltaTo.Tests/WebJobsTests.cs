@@ -116,9 +116,9 @@ namespace EltaTo.Tests
             }
             finally
             {
-                await LanritroDatabaseAsync.Current.Delete<TransactionReceipt>();
-                await TransactionManager.Current.Initialize(TransactionReceipt.OSType.Android);
-                settings.CheckAdFree();
+                SiteServer.Transactions.TryRemove("GPA.paid." + guid, out _);
+                SiteServer.Transactions.TryRemove("GPA.unpaid." + guid, out _);
+                App.ForgetPurchases();
             }
         }
 
