@@ -168,7 +168,7 @@ namespace EltaTo.Server
         static JObject User(string session)
         {
             var user = string.IsNullOrEmpty(session) ? null : Data("users.json").FirstOrDefault(u => (string)u["session"] == session);
-            if (user == null) return new JObject();
+            if (user == null) return new JObject { ["user"] = null };
             var id = (int)user["userid"];
             return new JObject
             {

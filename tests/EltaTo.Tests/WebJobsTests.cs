@@ -96,7 +96,7 @@ namespace EltaTo.Tests
                 Assert.True(unpaid.IsValidated);
                 Assert.False(unpaid.IsValid);
                 Assert.False(settings.IsAdFree);
-                Assert.Equal("0", settings.ContentManager.GetCookieValue("remove_ads") ?? "0");
+                Assert.Null(settings.ContentManager.GetCookieValue("remove_ads"));
 
                 var paid = Receipt("GPA.paid." + guid, guid);
                 SiteServer.MarkPaid(paid.TransactionId);

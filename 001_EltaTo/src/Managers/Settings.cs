@@ -124,6 +124,10 @@ namespace EltaTo.Managers
                 user = await UserDetails.FetchAsync().ConfigureAwait(false);
             }
 
+            // No answer at all means the request failed, which says nothing about the user.
+            if (!user.HasValues)
+                return;
+
             var userId = user.GetProperty(api.UserIdValueMap).ToNullInt();
             var wasLoggedIn = IsLoggedIn;
             if (userId == UserId && JToken.DeepEquals(user, UserDetail))
