@@ -163,23 +163,19 @@ namespace Android
             return XDocument.Load(Path.Combine(AppFolder, "Resources", folder, name + ".xml")).Root;
         }
 
-        public static string PackageName
+        static string _packageName;
+
+        /// <summary>The package named in the app's manifest, read once.</summary>
+        public static string PackageName => _packageName ??= ReadPackageName();
+
+        static string ReadPackageName()
         {
-            get
-            {
-                var manifest = Path.Combine(AppFolder, "AndroidManifest.xml");
-                return File.Exists(manifest) ? (string)XDocument.Load(manifest).Root.Attribute("package") : "app";
-            }
+            var manifest = Path.Combine(AppFolder, "AndroidManifest.xml");
+            return File.Exists(manifest) ? (string)XDocument.Load(manifest).Root.Attribute("package") : "app";
         }
 
         /// <summary>The app's types that the view and layout names can mean.</summary>
         internal static IEnumerable<Type> AppTypes => AppAssembly?.GetTypes() ?? Enumerable.Empty<Type>();
-
-        internal static void Clear()
-        {
-            Activities.Clear();
-            Dialog = null;
-        }
 
         sealed class UiContext : SynchronizationContext
         {
