@@ -1,10 +1,10 @@
+using System.Linq;
 using Android.App;
 using Android.Content;
 using Android.OS;
 using Android.Views;
 using Android.Views.InputMethods;
 using Android.Widget;
-using EltaTo.Extensions;
 
 namespace EltaTo.Droid
 {
@@ -49,7 +49,7 @@ namespace EltaTo.Droid
         private void Submit()
         {
             var pin = _pinText.Text?.Trim() ?? "";
-            if (pin.Length != PIN_LENGTH || pin.ToNullInt() == null)
+            if (pin.Length != PIN_LENGTH || !pin.All(char.IsAsciiDigit))
             {
                 _message.Text = GetString(Resource.String.pinInvalid);
                 return;

@@ -172,6 +172,9 @@ namespace EltaTo.Tests
             {
                 Phone.Run(() => Switch("PIN protection").PerformClick());
                 var lockScreen = App.Screen<LockActivity>();
+                Phone.Run(() => { App.View<EditText>(Resource.Id.pinText).Text = "-123"; App.View<EditText>(Resource.Id.pinText).OnEditorAction(); });
+                Assert.Same(lockScreen, Phone.Current);
+                Assert.Equal(lockScreen.GetString(Resource.String.pinInvalid), App.View<TextView>(Resource.Id.lockMessage).Text);
                 Phone.Run(() => { App.View<EditText>(Resource.Id.pinText).Text = "2468"; App.View<EditText>(Resource.Id.pinText).OnEditorAction(); });
                 App.Screen<SettingsActivity>();
                 Assert.Equal("2468", Settings.Current.PinValue);

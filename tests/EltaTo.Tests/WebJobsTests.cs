@@ -163,6 +163,11 @@ namespace EltaTo.Tests
                 Assert.Null(settings.UserId);
                 Assert.Equal("False", AnalyticsManager.AnalyticsUserData[1]);
                 Assert.Equal("", AnalyticsManager.AnalyticsUserData[5]);
+
+                // Still signed out: nothing changed, so analytics has nothing new to send.
+                settings.HasUserDataChanged = false;
+                App.RefreshUser();
+                Assert.False(settings.HasUserDataChanged);
             }
             finally
             {

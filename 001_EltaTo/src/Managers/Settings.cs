@@ -129,12 +129,14 @@ namespace EltaTo.Managers
                 return;
 
             var userId = user.GetProperty(api.UserIdValueMap).ToNullInt();
+            var userDetail = userId == null ? null : user;
             var wasLoggedIn = IsLoggedIn;
-            if (userId == UserId && JToken.DeepEquals(user, UserDetail))
+            // Unchanged only once the analytics data has been built for the user.
+            if (userId == UserId && JToken.DeepEquals(userDetail, UserDetail) && AnalyticsManager.AnalyticsUserData != null)
                 return;
 
             UserId = userId;
-            UserDetail = userId == null ? null : user;
+            UserDetail = userDetail;
             IsLoggedIn = userId != null;
             if (IsLoggedIn && !IsProfessionalSet)
                 Set(UserDetail.GetProperty("user.details.isProfessional").ToBool(), nameof(IsProfessional));
