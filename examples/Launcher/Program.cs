@@ -81,7 +81,11 @@ static string Do(string[] words)
         case "dialog":
             return Dialog().Tap(Arg(words, 1)) ? null : "no such button";
         case "back":
-            if (Phone.Dialog != null && Phone.Dialog.Cancelable) { Phone.Dialog = null; return null; }
+            if (Phone.Dialog != null)
+            {
+                if (Phone.Dialog.Cancelable) Phone.Dialog = null;
+                return null;
+            }
             activity.PressBack();
             return null;
         case "offline":
@@ -179,7 +183,7 @@ static void PrintView(View view, string indent)
     {
         case AutoCompleteTextView search:
             Console.WriteLine($"{indent}{name}: [{search.Text}]" + (search.Text == "" ? $" ({search.Hint})" : ""));
-            PrintRows(search.Suggestions, indent + "  ");
+            if (search.IsPopupShowing) PrintRows(search.Suggestions, indent + "  ");
             return;
         case CompoundButton toggle:
             Console.WriteLine($"{indent}{name}: ({(toggle.Checked ? "on" : "off")})");

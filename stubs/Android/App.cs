@@ -109,15 +109,7 @@ namespace Android.App
             _resultData = data;
         }
 
-        public void StartActivityForResult(Intent intent, int requestCode)
-        {
-            var started = Start(this, intent);
-            if (started != null)
-            {
-                started.Caller = this;
-                started.RequestCode = requestCode;
-            }
-        }
+        public void StartActivityForResult(Intent intent, int requestCode) => Start(this, intent, this, requestCode);
 
         public void Finish()
         {
@@ -141,14 +133,25 @@ namespace Android.App
 
         // ---- run by the stand-in device ----
 
-        /// <summary>Starts an activity of the app, or records an intent for another app.</summary>
-        internal static Activity Start(Context from, Intent intent)
+        /// <summary>Starts asked for while an activity runs its OnCreate; null when none does.</summary>
+        static List<Action> _startsAfterResume;
+
+        /// <summary>
+        /// Starts an activity of the app, or records an intent for another app. As on the phone, a
+        /// start asked for during an activity's OnCreate happens once that activity has resumed.
+        /// </summary>
+        internal static Activity Start(Context from, Intent intent, Activity caller = null, int requestCode = -1)
         {
             var type = intent.ComponentType;
             if (type == null || !typeof(Activity).IsAssignableFrom(type))
             {
                 Phone.SentIntents.Add(intent);
                 Phone.Say("[intent] " + intent);
+                return null;
+            }
+            if (_startsAfterResume != null)
+            {
+                _startsAfterResume.Add(() => Start(from, intent, caller, requestCode));
                 return null;
             }
 
@@ -165,11 +168,16 @@ namespace Android.App
 
             var activity = (Activity)Activator.CreateInstance(type);
             activity.Intent = intent;
+            activity.Caller = caller;
+            activity.RequestCode = requestCode;
             Phone.Activities.Add(activity);
-            activity.OnCreate(null);
+            var startsAfterResume = _startsAfterResume = new List<Action>();
+            try { activity.OnCreate(null); }
+            finally { _startsAfterResume = null; }
             if (previous != null && previous.GetType().GetCustomAttribute<ActivityAttribute>()?.NoHistory == true && !previous.IsFinishing)
                 previous.Close();
             if (!activity.IsFinishing && Phone.Current == activity) activity.Resume();
+            startsAfterResume.ForEach(start => start());
             return activity;
         }
 
@@ -293,15 +301,8 @@ namespace Android.Content
         public ApplicationInfo ApplicationInfo => new ApplicationInfo { LabelRes = Phone.IdOf("String", "app_name") };
         public ContentResolver ContentResolver => new ContentResolver();
 
-        public Java.IO.File CacheDir
-        {
-            get
-            {
-                var path = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal, Environment.SpecialFolderOption.Create), "cache");
-                Directory.CreateDirectory(path);
-                return new Java.IO.File(path);
-            }
-        }
+        /// <summary>The app's cache folder, which is the temp folder, as on Xamarin.Android.</summary>
+        public Java.IO.File CacheDir => new Java.IO.File(System.IO.Path.GetTempPath());
 
         public string GetString(int resId) => Phone.GetString(resId);
 

@@ -598,7 +598,10 @@ namespace Android.Widget
         protected virtual void PerformFiltering(ICharSequence text, int keyCode)
             => (Adapter as IFilterable)?.Filter.InvokeFilter(text, this);
 
-        public virtual void OnFilterComplete(int count) { }
+        /// <summary>The dropdown shows while the last filter found rows.</summary>
+        public bool IsPopupShowing { get; private set; }
+
+        public virtual void OnFilterComplete(int count) => IsPopupShowing = count > 0;
 
         public bool PerformItemClick(int position) => DropDown.PerformItemClick(DropDown.GetRow(position), position, position);
     }

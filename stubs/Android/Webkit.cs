@@ -1,6 +1,6 @@
 // Stand-in for Android.Webkit: a WebView that renders nothing but records what it loads (url,
 // data, history, javascript: calls) and calls its clients as a load finishes or fails offline,
-// and a real cookie store (domain match, expiry, removal, flush to a file).
+// and a real cookie store (domain match, expiry, removal, kept in a file).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -195,7 +195,7 @@ namespace Android.Webkit
         public void DeleteAllData() { }
     }
 
-    /// <summary>The device's cookie store, kept in cookies.json in the app's personal folder on Flush.</summary>
+    /// <summary>The device's cookie store, kept in cookies.json in the app's personal folder at each change.</summary>
     public class CookieManager : Java.Lang.Object
     {
         class StoredCookie
@@ -257,6 +257,7 @@ namespace Android.Webkit
                 _cookies.RemoveAll(c => c.Name == cookie.Name && c.Domain.TrimStart('.') == cookie.Domain.TrimStart('.') && c.Path == cookie.Path);
                 if (cookie.Expires == null || cookie.Expires > DateTime.UtcNow) _cookies.Add(cookie);
             }
+            Flush();
         }
 
         /// <summary>"a=1; b=2" for the cookies whose domain matches the url's host, or null.</summary>
@@ -270,9 +271,17 @@ namespace Android.Webkit
             }
         }
 
-        public void RemoveExpiredCookie() { lock (_cookies) _cookies.RemoveAll(c => c.Expires != null && c.Expires <= DateTime.UtcNow); }
+        public void RemoveExpiredCookie()
+        {
+            lock (_cookies) _cookies.RemoveAll(c => c.Expires != null && c.Expires <= DateTime.UtcNow);
+            Flush();
+        }
 
-        public void RemoveAllCookies(IValueCallback callback) { lock (_cookies) _cookies.Clear(); }
+        public void RemoveAllCookies(IValueCallback callback)
+        {
+            lock (_cookies) _cookies.Clear();
+            Flush();
+        }
 
         public void Flush()
         {
