@@ -122,12 +122,20 @@ static string Do(string[] words)
         case "token":
             FirebaseMessaging.RefreshToken(Arg(words, 1));
             return null;
+        case "signin":
+            // The user the site's sign-in will know: the sign-in stand-in answers with the site's
+            // response page, and that page's response sets the user's session cookie.
+            var session = Arg(words, 1);
+            var access = EltaTo.WebApplication.GetUrl("/account/authorize-response?session=" + session);
+            Android.Webkit.WebView.ResponseCookies[access] = $"{EltaTo.Managers.ConfigurationManager.Current.Config.CookieNames.UserSession}={session}; domain=.medref.example; path=/";
+            WebAuthenticator.Result = new WebAuthenticatorResult { AccessToken = System.Net.WebUtility.UrlEncode(access) };
+            return null;
         case "notification":
             var notification = Phone.Notifications[int.Parse(Arg(words, 1))];
             notification.ContentIntent.Send();
             return null;
         default:
-            return "commands: tap ID [ROW] | text ID TEXT | type ID TEXT | item ID N | menu ID|home | dialog positive|negative|neutral | back | offline | online | link URL | js METHOD [ARG] | memory | map LAT,LONG | marker N | push TOPIC|TITLE|BODY|URL|SUMMARY | token TOKEN | notification N | quit";
+            return "commands: tap ID [ROW] | text ID TEXT | type ID TEXT | item ID N | menu ID|home | dialog positive|negative|neutral | back | offline | online | link URL | js METHOD [ARG] | memory | map LAT,LONG | marker N | push TOPIC|TITLE|BODY|URL|SUMMARY | token TOKEN | signin SESSION | notification N | quit";
     }
 }
 

@@ -185,7 +185,7 @@ namespace Android.Gms.Analytics.HitBuilders
 
 namespace Android.Gms.Analytics
 {
-    /// <summary>Records each hit it is sent, with the values set on it, instead of sending it.</summary>
+    /// <summary>Records and prints each hit it is sent, with the values set on it, instead of sending it.</summary>
     public class Tracker : Java.Lang.Object
     {
         readonly Dictionary<string, string> _values = new Dictionary<string, string>();
@@ -198,6 +198,7 @@ namespace Android.Gms.Analytics
             var sent = new Dictionary<string, string>(_values);
             foreach (var kv in hit) sent[kv.Key] = kv.Value;
             Phone.AnalyticsHits.Add(sent);
+            Phone.Say("[analytics] " + string.Join(" ", sent.Select(kv => $"{kv.Key.TrimStart('&')}={kv.Value?.Split('\n')[0].TrimEnd()}")));
         }
     }
 

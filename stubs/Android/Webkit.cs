@@ -151,6 +151,12 @@ namespace Android.Webkit
 
         public IReadOnlyDictionary<string, Java.Lang.Object> JavascriptInterfaces => _interfaces;
 
+        /// <summary>
+        /// The Set-Cookie value a page's response carries, by the page's url. The view fetches
+        /// nothing, so whoever plays the site's part (the launcher's sign-in) puts them here.
+        /// </summary>
+        public static Dictionary<string, string> ResponseCookies { get; } = new Dictionary<string, string>();
+
         public Print.PrintDocumentAdapter CreatePrintDocumentAdapter(string documentName) => new Print.PageAdapter(Url);
 
         void Navigate(string url, string data)
@@ -173,6 +179,7 @@ namespace Android.Webkit
                     _client.OnReceivedError(this, ClientError.HostLookup, "net::ERR_INTERNET_DISCONNECTED", url);
                     return;
                 }
+                if (data == null && ResponseCookies.TryGetValue(url, out var setCookie)) CookieManager.Instance.SetCookie(url, setCookie);
                 Title = data == null && url.StartsWith("file:///android_asset/") ? AssetTitle(url) : url;
                 _chrome.OnProgressChanged(this, 100);
                 _client.OnPageFinished(this, url);

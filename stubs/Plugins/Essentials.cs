@@ -80,7 +80,7 @@ namespace Xamarin.Essentials
         public string AccessToken { get; set; }
     }
 
-    /// <summary>A sign-in stand-in: the user cancels unless a test sets the result.</summary>
+    /// <summary>A sign-in stand-in: the user cancels unless a test or the launcher's user sets the result.</summary>
     public static class WebAuthenticator
     {
         public static WebAuthenticatorResult Result { get; set; }
