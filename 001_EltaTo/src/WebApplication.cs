@@ -152,9 +152,9 @@ namespace EltaTo
                 if (nextUrlIndex >= 0)
                 {
                     // Splits the tail from "nexturl" on into key/value pairs; a key without "="
-                    // maps to an empty value. A repeated key makes ToDictionary throw.
+                    // maps to an empty value. A repeated key keeps its first value.
                     var queryStrings = Regex.Matches(url.Substring(nextUrlIndex), @"([^?=&]+)(=([^&]*))?").Cast<Match>()
-                        .ToDictionary(x => x.Groups[1].Value, x => x.Groups[3].Value);
+                        .GroupBy(x => x.Groups[1].Value).ToDictionary(x => x.Key, x => x.First().Groups[3].Value);
                     foreach (var kvp in queryStrings)
                         if (kvp.Key.Equals("nexturl", StringComparison.CurrentCultureIgnoreCase))
                             return WebUtility.UrlDecode(kvp.Value);

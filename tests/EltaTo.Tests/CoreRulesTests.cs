@@ -67,6 +67,7 @@ namespace EltaTo.Tests
 
             Assert.Equal("https://www.medref.example/b?c=1", WebApplication.GetRedirectUrl("https://www.medref.example/a?nexturl=https%3A%2F%2Fwww.medref.example%2Fb%3Fc%3D1"));
             Assert.Equal("", WebApplication.GetRedirectUrl("https://www.medref.example/a"));
+            Assert.False(WebApplication.UrlIsMednotes("https://www.medref.example/a?nexturl=https%3A%2F%2Fwww.medref.example%2Fb&x=1&x=2"));
 
             Assert.True(WebApplication.UrlIsAuthenticationProvider("https://www.medref.example/Account/Authorize?p=g"));
             Assert.False(WebApplication.UrlIsAuthenticationProvider("https://www.medref.example/account/authorize-response"));

@@ -221,6 +221,10 @@ namespace EltaTo.Tests
             next.RestoreLog();
             Assert.Equal("entry 79", next.EventLogs.Reverse().Skip(1).First().Description);
             Assert.Equal("next run", next.EventLogs.Last().Description);
+
+            // One entry logged while the log is saved is itself saved after the delay.
+            next.Log("after restore");
+            Assert.True(Phone.WaitFor(() => (FileManager.Current.Service.Get(path) ?? "").Contains("after restore"), 15000), "entry not saved");
         }
 
         [Fact]

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Linq;
 using System.Threading.Tasks;
 using EltaTo.DataLayer;
@@ -63,6 +64,19 @@ namespace EltaTo.Tests
 
             var byLocation = new PharmacySearchResponse(await WebApi.Pharmacy.FindByLocationAsync(41.8858, -87.6181));
             Assert.Equal(new[] { "Loop Pharmacy" }, byLocation.Results.Select(r => r.Name));
+
+            // A device whose numbers have a decimal comma still sends and links the coordinates with dots.
+            var culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                byLocation = new PharmacySearchResponse(await WebApi.Pharmacy.FindByLocationAsync(41.8858, -87.6181));
+                Assert.Equal(new[] { "Loop Pharmacy" }, byLocation.Results.Select(r => r.Name));
+                Assert.Equal(41.8858, byLocation.Location.Latitude);
+                Assert.Equal("google.navigation:q=41.8847,-87.624", byLocation.Results[0].GoogleGeoLink);
+                Assert.EndsWith("&sll=41.8847,-87.624", byLocation.Results[0].AppleGeoLink);
+            }
+            finally { CultureInfo.CurrentCulture = culture; }
 
             var unknown = new PharmacySearchResponse(await WebApi.Pharmacy.FindByZipAsync(99999));
             Assert.False(unknown.IsValid);

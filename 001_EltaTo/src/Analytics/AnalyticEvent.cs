@@ -333,6 +333,11 @@ namespace EltaTo.Analytics
 				Action = "Purchase";
 				break;
 
+			case Category.Upgrade_Consume:
+				CategoryName = EventCategory.Upgrade;
+				Action = "Consume";
+				break;
+
 			case Category.Upgrade_Purchase_Success:
 				CategoryName = EventCategory.Upgrade;
 				Action = "Purchase success";

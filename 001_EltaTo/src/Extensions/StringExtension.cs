@@ -34,7 +34,7 @@ namespace EltaTo.Extensions
 
         public static double ToDouble(this object value)
         {
-            return double.TryParse(value.ToStringTrim(), NumberStyles.Float, CultureInfo.InvariantCulture, out var result) ? result : 0;
+            return double.TryParse(Convert.ToString(value, CultureInfo.InvariantCulture)?.Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out var result) ? result : 0;
         }
 
         /// <summary>

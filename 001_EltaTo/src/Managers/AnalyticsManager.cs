@@ -122,7 +122,7 @@ namespace EltaTo.Managers
         public static void TrackAppException(Exception exception, bool isFatal = false)
         {
             Settings.Current.UpdateUserInfo();
-            if (Current.Service != null)
+            if (Settings.Current.IsSharingStats && Current.Service != null)
             {
                 Current.Service.TrackAppException(exception, isFatal);
             }

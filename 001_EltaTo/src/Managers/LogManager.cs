@@ -26,6 +26,7 @@ namespace EltaTo.Managers
         private string _logPath;
         private ConcurrentQueue<EventLog> _eventLogs;
         private int _failSaveCount;
+        private readonly object _queueLock = new object();
         private LogManager()
         {
             _eventLogs = new ConcurrentQueue<EventLog>();
@@ -92,11 +93,10 @@ namespace EltaTo.Managers
                 Description = description,
                 IsError = isError
             };
-            // Save runs before the flag below is set. It therefore schedules a write only when an
-            // earlier change is still unsaved.
+            // The flag is set before Save, so the new entry itself schedules a write.
             EnqueueLog(log);
-            Save();
             _isDirty = true;
+            Save();
         }
 
         public void Log(string description, bool isError = false)
@@ -106,7 +106,7 @@ namespace EltaTo.Managers
 
         private void EnqueueLog(EventLog log)
         {
-            _eventLogs.Enqueue(log);
+            lock (_queueLock) _eventLogs.Enqueue(log);
             // Caps the queue at 70 entries, dropping the oldest first.
             while (_eventLogs.Count > 70)
             {
@@ -157,11 +157,15 @@ namespace EltaTo.Managers
                 try
                 {
                     logs = new ConcurrentQueue<EventLog>(JsonConvert.DeserializeObject<System.Collections.Generic.List<EventLog>>(json));
-                    foreach (EventLog log in _eventLogs)
+                    // Held while the queue is copied and swapped, so no entry goes into the old one.
+                    lock (_queueLock)
                     {
-                        logs.Enqueue(log);
+                        foreach (EventLog log in _eventLogs)
+                        {
+                            logs.Enqueue(log);
+                        }
+                        _eventLogs = logs;
                     }
-                    _eventLogs = logs;
                 }
                 catch (Exception)
                 {
@@ -287,9 +291,10 @@ namespace EltaTo.Managers
                                         _failSaveCount++;
                                     }
                                 }
-                                catch (System.Exception)
+                                catch (System.Exception e)
                                 {
-                                    return;
+                                    _failSaveCount++;
+                                    AnalyticsManager.TrackAppException(e, false);
                                 }
                             }
                         }

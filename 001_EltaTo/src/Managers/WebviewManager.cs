@@ -94,7 +94,7 @@ namespace EltaTo.Managers
 
         public static string CssReplaceRelativeUrls(string css, string basePath)
         {
-            var endPattern = @"((?:https?:)?//)";
+            var endPattern = @"((?:https?:)?/)";
             var dataUri = @"(?:data\:?:)";
             var validProtocal = @"\s*(['""]?((" + endPattern + @")|(" + dataUri + @")))";
             var replacePrefixPattern = @"url\((?!" + validProtocal + @")\s*(['""])?";

@@ -214,7 +214,7 @@ namespace EltaTo.Models
 			{
 				WebUtility.UrlEncode(Name.Trim());
 				WebUtility.UrlEncode(Address.Trim());
-				return $"google.navigation:q={Latitude},{Longitude}";
+				return FormattableString.Invariant($"google.navigation:q={Latitude},{Longitude}");
 			}
 		}
 
@@ -225,7 +225,7 @@ namespace EltaTo.Models
 				WebUtility.UrlEncode(Name.Trim());
 				string address = WebUtility.UrlEncode(Address.Trim());
 				// The address is the query, and the coordinates are passed as the search location.
-				return $"http://maps.apple.com/?q={address}&sll={Latitude},{Longitude}";
+				return FormattableString.Invariant($"http://maps.apple.com/?q={address}&sll={Latitude},{Longitude}");
 			}
 		}
 

@@ -63,9 +63,15 @@ namespace EltaTo.WebApi
             var json = await BaseApi.Current.PostJsonAsync(url, JsonConvert.SerializeObject(log), cts).ConfigureAwait(false);
             if (!json.IsEmpty() && !cts.IsCancellationRequested)
             {
-                return JObject.Parse(json);
+                try
+                {
+                    return JObject.Parse(json);
+                }
+                catch (Exception)
+                {
+                }
             }
-            // Empty object when the post failed, returned nothing or was superseded.
+            // Empty object when the post failed, returned nothing, was not JSON or was superseded.
             return new JObject();
         }
     }

@@ -42,9 +42,9 @@ namespace EltaTo.WebApi
 
         public static async Task<JObject> FindByLocationAsync(double latitude, double longitude)
         {
-            // Coordinates are formatted with the current culture and joined as "lat,long", for
+            // Coordinates are formatted with the invariant culture and joined as "lat,long", for
             // example "40.7,-74.0".
-            return await FindAsync($"{InitSearch("")}{ConfigurationManager.Current.Config?.Api?.SearchPharmacy?.ParameterLocation}={latitude},{longitude}").ConfigureAwait(false);
+            return await FindAsync(FormattableString.Invariant($"{InitSearch("")}{ConfigurationManager.Current.Config?.Api?.SearchPharmacy?.ParameterLocation}={latitude},{longitude}")).ConfigureAwait(false);
         }
 
         /// <summary>

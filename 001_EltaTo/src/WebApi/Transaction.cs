@@ -45,9 +45,8 @@ namespace EltaTo.WebApi
             var url = baseUrl ?? "";
             var cts = _cts.Token;
             var json = await BaseApi.Current.GetAsync(url, cts).ConfigureAwait(false);
-            // No cancellation check here; GetAsync already returns an empty string when the token
-            // was cancelled before the body was read.
-            if (!json.IsEmpty())
+            // A superseded fetch returns an empty object even if the server answered.
+            if (!json.IsEmpty() && !cts.IsCancellationRequested)
             {
                 try
                 {
