@@ -232,7 +232,7 @@ static void PrintRows(AdapterView list, string indent)
             TextView t when t.Text != "" => Styled(t),
             _ => null
         }).Where(p => p != null);
-        Console.WriteLine($"{indent}{i}: {string.Join(" | ", parts).Replace(Environment.NewLine, " ")}");
+        Console.WriteLine($"{indent}{i}: {string.Join(" | ", parts).Replace(Environment.NewLine, " ")}" + ((list as ListView)?.CheckedItemPosition == i ? " (checked)" : ""));
     }
 }
 

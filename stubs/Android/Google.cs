@@ -247,7 +247,8 @@ namespace Firebase.Messaging
         public RemoteMessage(string from, string title, string body, IDictionary<string, string> data)
         {
             From = from;
-            _notification = new Notification { Title = title, Body = body };
+            // A message with neither title nor body is data-only: it has no notification.
+            _notification = string.IsNullOrEmpty(title) && string.IsNullOrEmpty(body) ? null : new Notification { Title = title, Body = body };
             Data = data ?? new Dictionary<string, string>();
         }
 

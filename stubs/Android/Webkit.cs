@@ -146,7 +146,8 @@ namespace Android.Webkit
         {
             var target = _interfaces[name];
             var info = target.GetType().GetMethods().First(m => m.Name == method && m.GetCustomAttribute<JavascriptInterfaceAttribute>() != null);
-            info.Invoke(target, info.GetParameters().Length == 0 ? null : new object[] { new Java.Lang.String(argument ?? "") });
+            // A page that passes nothing (undefined or null) gives the method null.
+            info.Invoke(target, info.GetParameters().Length == 0 ? null : new object[] { argument == null ? null : new Java.Lang.String(argument) });
         }
 
         public IReadOnlyDictionary<string, Java.Lang.Object> JavascriptInterfaces => _interfaces;
@@ -246,7 +247,10 @@ namespace Android.Webkit
             var parts = value.Split(';').Select(p => p.Trim()).Where(p => p.Length > 0).ToList();
             if (parts.Count == 0) return;
             var nameValue = parts[0].Split(new[] { '=' }, 2);
-            var cookie = new StoredCookie { Name = nameValue[0].Trim(), Value = nameValue.Length > 1 ? nameValue[1].Trim() : "", Domain = HostOf(url), Path = "/" };
+            // As in the platform's store, a cookie with no '=' has an empty name and that text as its value.
+            var cookie = nameValue.Length > 1 ? new StoredCookie { Name = nameValue[0].Trim(), Value = nameValue[1].Trim() } : new StoredCookie { Name = "", Value = nameValue[0].Trim() };
+            cookie.Domain = HostOf(url);
+            cookie.Path = "/";
             foreach (var attribute in parts.Skip(1))
             {
                 var kv = attribute.Split(new[] { '=' }, 2);
@@ -267,14 +271,14 @@ namespace Android.Webkit
             Flush();
         }
 
-        /// <summary>"a=1; b=2" for the cookies whose domain matches the url's host, or null.</summary>
+        /// <summary>"a=1; b=2" (a nameless cookie gives its value alone) for the cookies whose domain matches the url's host, or null.</summary>
         public string GetCookie(string url)
         {
             var host = HostOf(url);
             lock (_cookies)
             {
                 var matching = _cookies.Where(c => (c.Expires == null || c.Expires > DateTime.UtcNow) && Matches(c.Domain, host)).ToList();
-                return matching.Count == 0 ? null : string.Join("; ", matching.Select(c => c.Name + "=" + c.Value));
+                return matching.Count == 0 ? null : string.Join("; ", matching.Select(c => c.Name.Length == 0 ? c.Value : c.Name + "=" + c.Value));
             }
         }
 
