@@ -288,8 +288,8 @@ namespace EltaTo.Droid
                 case RequestLocationId:
                     {
                         // The request asks for both location permissions, but only the first
-                        // result is checked.
-                        if (grantResults[0] == Permission.Granted)
+                        // result is checked; an interrupted request gives none, which counts as denied.
+                        if (grantResults.Length > 0 && grantResults[0] == Permission.Granted)
                         {
                             FindLocation();
                         }
@@ -563,11 +563,11 @@ namespace EltaTo.Droid
             // window and centring on the marker.
             e.Handled = false;
             var maker = e.Marker;
-            var position = maker.Tag.ToNullInt();
+            var position = maker.Tag.ToNullInt() + 1;
 
-            // The tag is a zero-based result index, used here unchanged as the list position; the
-            // bound check skips markers whose tag is not an int (such as the search-location
-            // marker) and tags left from an older result set.
+            // The tag is a zero-based result index, and the list's status row comes first, so the
+            // result's list position is one more; the bound check skips markers whose tag is not an
+            // int (such as the search-location marker) and tags left from an older result set.
             if (position != null && position < _sourceAdapter.Count)
             {
                 SetMarkerOpen(maker, true);

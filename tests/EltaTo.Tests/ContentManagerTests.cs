@@ -28,6 +28,9 @@ namespace EltaTo.Tests
             Assert.All(content.GetCookies(), c => Assert.Equal(".medref.example", c.Domain));
             Assert.True(content.IsAppSrcCookieSetForUrl());
             Assert.Equal("abc", content.GetCookieValue(names.UserSession));
+            // A nameless cookie (no '=') is left out and the others are still read.
+            CookieManager.Instance.SetCookie(".medref.example", "standalone");
+            Assert.Equal("abc", content.GetCookieValue(names.UserSession));
 
             // Only the current API version counts as set.
             Assert.False(content.IsAppVersionCookieSetForUrl());

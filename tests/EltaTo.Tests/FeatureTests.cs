@@ -94,6 +94,9 @@ namespace EltaTo.Tests
             // A row selects its marker; its phone and directions give their intents.
             Phone.Run(() => list.PerformItemClick(list.GetRow(2), 2, 2));
             Assert.Equal("hue210", map.Markers[1].Icon);
+            // A marker selects its row, below the status row.
+            Phone.Run(() => map.TapMarker(map.Markers[2]));
+            Assert.Equal(3, list.CheckedItemPosition);
             Phone.Run(() => list.GetRow(1).FindViewById<TextView>(Resource.Id.phone).PerformClick());
             Phone.Run(() => list.GetRow(1).FindViewById<TextView>(Resource.Id.direction).PerformClick());
             Assert.Equal(new[] { "tel:2125550101", "google.navigation:q=40.7469,-73.9953" }, Phone.SentIntents.TakeLast(2).Select(i => i.Data.ToString()));
@@ -101,6 +104,10 @@ namespace EltaTo.Tests
             Phone.Run(() => map.Tap(41.8858, -87.6181));
             Assert.True(Phone.WaitFor(() => App.Rows(list).FirstOrDefault() == "1 pharmacy found"));
             Assert.Equal("Loop Pharmacy", map.Markers[0].Title);
+
+            // A permission request that was interrupted gives no results and counts as denied.
+            Phone.Run(() => card.OnRequestPermissionsResult(0, new string[0], new Android.Content.PM.Permission[0]));
+            Assert.StartsWith("Location permission is denied", Phone.Toasts.Last());
 
             Phone.Location = (42.3576, -71.0636);
             Phone.Run(() => App.View<Button>(Resource.Id.ButtonFindLocation).PerformClick());
@@ -184,18 +191,23 @@ namespace EltaTo.Tests
             shown.ContentIntent.Send();
             Assert.Equal("https://www.medref.example/aspirin.html", App.Screen<WebActivity>().Url);
 
+            // A data-only message, with no notification part, is still shown.
+            Phone.Run(() => App.Screen<WebActivity>().PressBack());
+            FirebaseMessaging.Deliver(new RemoteMessage("/topics/global", null, null,
+                new System.Collections.Generic.Dictionary<string, string> { ["url"] = "/data-only.html" }));
+            Assert.Equal("https://www.medref.example/data-only.html", App.Screen<WebActivity>().Url);
+
             Settings.Current.IsAdFree = true;
             try
             {
+                App.RefreshUser();
                 FirebaseMessaging.RefreshToken("token-" + Guid.NewGuid());
                 Assert.Equal(FirebaseMessaging.Instance.Token, Settings.Current.NotificationToken);
                 Assert.Contains("android_has_adfree", Phone.Topics);
                 Assert.DoesNotContain("android_has_no_adfree", Phone.Topics);
                 Assert.Contains("global", Phone.Topics);
                 Assert.Contains("android", Phone.Topics);
-
-                App.RefreshUser();
-                Assert.Equal(Settings.Current.NotificationToken, SiteServer.NotificationTokens[Settings.Current.UserGuid]);
+                Assert.True(Phone.WaitFor(() => SiteServer.NotificationTokens.TryGetValue(Settings.Current.UserGuid, out var sent) && sent == Settings.Current.NotificationToken), "token not sent");
             }
             finally { Settings.Current.IsAdFree = false; }
         }

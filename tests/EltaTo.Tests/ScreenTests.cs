@@ -74,6 +74,10 @@ namespace EltaTo.Tests
             Phone.Run(() => web.SelectMenuItem(Resource.Id.menu_back));
             Assert.True(Phone.WaitFor(() => view.Url == "https://www.medref.example/pill"));
 
+            // A page that sets no share url leaves the page's own.
+            Phone.Run(() => view.CallInterface("eltaToMessageHandlers", "SetShareUrl"));
+            Assert.Equal(view.Url, ((EltaTo.Droid.WebControllers.GalmerexWebView)view).ShareUrl);
+
             Phone.Run(() => web.SelectMenuItem(Resource.Id.menu_print));
             Assert.Equal("https://www.medref.example/pill", Phone.PrintJobs.Last());
 

@@ -60,6 +60,8 @@ namespace EltaTo.Droid.Managers
 					foreach (string cookieString in tempCookies)
 					{
 						string[] cookieNameValue = cookieString.Split(new[] { '=' }, 2);
+						// A piece with no '=' has no name and is skipped.
+						if (cookieNameValue.Length < 2) continue;
 						cookies.Add(new System.Net.Cookie()
 						{
 							Name = cookieNameValue[0].Trim(),
@@ -102,7 +104,7 @@ namespace EltaTo.Droid.Managers
 		/// <param name="expires"></param>
 		public void AddCookie(string name, string value, DateTime expires, bool isSecure)
 		{
-			var cookie = new System.Net.Cookie() { Name = name, Value = value, Expires = expires, Path = "/", Version = 0, Domain = ".medref.example"};
+			var cookie = new System.Net.Cookie() { Name = name, Value = value, Expires = expires, Path = "/", Version = 0, Domain = ".medref.example", Secure = isSecure };
 			AddCookie(cookie);
 		}
 

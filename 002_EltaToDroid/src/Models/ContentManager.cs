@@ -56,9 +56,10 @@ namespace EltaTo.Droid.Models
 
 					foreach (var rawCookie in rawCookies)
 					{
-						// A value that itself contains '=' is cut at the first one, and a piece
-						// with no '=' makes keyValue[1] throw.
-						var keyValue = rawCookie.Split('=');
+						// Split at the first '=' only, so a value may contain '='; a piece with no
+						// '=' has no name and is skipped.
+						var keyValue = rawCookie.Split(new[] { '=' }, 2);
+						if (keyValue.Length < 2) continue;
 						cookies.Add(new Cookie { 
 							Name = keyValue[0].Trim(), 
 							Value = WebUtility.UrlEncode(keyValue[1].Trim()),
@@ -93,7 +94,8 @@ namespace EltaTo.Droid.Models
                 Expires = expires,
                 Path = "/",
                 Version = 0,
-                Domain = ".medref.example"
+                Domain = ".medref.example",
+                Secure = isSecure
             };
 
             AddCookie(Cookie);

@@ -40,16 +40,16 @@ namespace EltaTo.Droid.Models
         public override int ViewTypeCount => 2;
 
         /// <summary>
-        /// Replacing the list refreshes the view on the UI thread, so it may be set from a
-        /// background thread while the activity is attached.
+        /// The list is replaced and the view refreshed together on the UI thread, so it may be set
+        /// from a background thread while the activity is attached.
         /// </summary>
         public List<PharmacySearchResult> Results
         {
             set
             {
-                _results = value;
                 _discountCardActivity.RunOnUiThread(() =>
                 {
+                    _results = value;
                     NotifyDataSetChanged();
                 });
             }

@@ -107,12 +107,11 @@ namespace EltaTo.Droid.Models
         }
 
         /// <summary>
-        /// This returns 1 although ViewTypeCount is 1, so the value lies outside the zero-based
-        /// range the adapter contract expects.
+        /// Every tile has the one view type, 0.
         /// </summary>
         public override int GetItemViewType(int position)
         {
-            return 1;
+            return 0;
         }
 
         public override bool AreAllItemsEnabled()

@@ -35,6 +35,7 @@ namespace EltaTo.Droid.Notifications
             }
 
             Settings.Current.NotificationToken = token;
+            NotificationManager.Current.SendRegistrationToAppServer();
             NotificationManager.Current.Subscribe();
         }
 
@@ -48,8 +49,7 @@ namespace EltaTo.Droid.Notifications
             // From holds the topic. Topics aimed at the other ad-free group are dropped.
             if (ValidateAd(to))
             {
-                // Assumes a notification payload; a data-only message has no notification, and
-                // reading its Title throws.
+                // A data-only message has no notification, and so no title or body.
                 Firebase.Messaging.RemoteMessage.Notification r = message.GetNotification();
 
                 var url = "";
@@ -62,8 +62,8 @@ namespace EltaTo.Droid.Notifications
 
                 var msg = new NotificationMessage()
                 {
-                    Title = r.Title,
-                    Body = r.Body,
+                    Title = r?.Title,
+                    Body = r?.Body,
                     To = message.To,
                     Url = url,
                     Summary = summary,
@@ -128,7 +128,7 @@ namespace EltaTo.Droid.Notifications
              
             // The request code equals the notification ID, so notifications from different minutes
             // keep separate intents.
-            PendingIntent pendingIntent = PendingIntent.GetActivity(this, notificationId, intent, PendingIntentFlags.Immutable);
+            PendingIntent pendingIntent = PendingIntent.GetActivity(this, notificationId, intent, PendingIntentFlags.UpdateCurrent | PendingIntentFlags.Immutable);
             const string channelId = "galmerex_notification_channel";
             var color = ContextCompat.GetColor(this, EltaTo.Droid.Resource.Color.material_red);
             var notificationBuilder = new NotificationCompat.Builder(this, channelId)

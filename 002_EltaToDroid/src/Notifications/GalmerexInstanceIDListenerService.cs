@@ -20,6 +20,7 @@ namespace EltaTo.Droid.Notifications
             if (Settings.Current.NotificationToken == refreshedToken) { return; }
 
             Settings.Current.NotificationToken = refreshedToken;
+            NotificationManager.Current.SendRegistrationToAppServer();
             NotificationManager.Current.Subscribe();
         }
     }

@@ -83,8 +83,8 @@ namespace EltaTo.Droid.SearchControllers
 			}
 			else
 			{
-				// Blocks until the search finishes. A cancelled search faults here, and the
-				// exception propagates out of the filter.
+				// Blocks until the search finishes. A failed or superseded search gives an empty
+				// object, and so no rows.
 				var searchResult = new WebSearchResult(WebApi.Web.FindAsync(constraint.ToString()).Result);
 				if (searchResult != null && searchResult.Results != null)
 				{

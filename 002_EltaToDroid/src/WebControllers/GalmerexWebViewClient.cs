@@ -190,7 +190,7 @@ namespace EltaTo.Droid.WebControllers
 				{
 					FileStream fileStream = new FileStream(path, FileMode.Open, FileAccess.Read);
 					// Not closed here: the web view consumes the stream after this returns.
-					_openStreams.Add(fileStream);
+					lock (_openStreams) _openStreams.Add(fileStream);
 					WebResourceResponse response = new WebResourceResponse(mimetype, "UTF-8", fileStream);
 					LogManager.Current.Log("Created offline response for " + url);
 					return response;
@@ -251,14 +251,15 @@ namespace EltaTo.Droid.WebControllers
 					catch (Exception ex)
 					{
 						LogManager.Current.Log("Failed to load offline cached page " + ex.Message, true);
+						return false;
 					}
 				}
 				else
 				{
 					return false;
 				}
-				// Also returns true when reading the cache file failed, so the caller does not
-				// show the offline page in that case.
+				// A cache file that could not be read returned false above, so the caller shows the
+				// offline page instead.
 				return true;
 			}
 
@@ -283,6 +284,7 @@ namespace EltaTo.Droid.WebControllers
 			base.OnPageFinished(view, url);
 			_activity?.ShowWebNavBar(true);
 
+			lock (_openStreams)
 			if (_openStreams != null && _openStreams.Count > 0)
 			{
 				// Iterates backwards so removing items does not skip any entries.
@@ -347,6 +349,7 @@ namespace EltaTo.Droid.WebControllers
 			_activity = null;
 			AuthenticationManager.Current.AccessResolved -= AuthenticationAccessResolved;
 
+			lock (_openStreams)
 			if (_openStreams != null && _openStreams.Count > 0)
 			{
 				for (int i = _openStreams.Count - 1; i >= 0; i--)

@@ -137,7 +137,7 @@ namespace EltaTo.Droid.WebControllers
         [JavascriptInterface]
         public void SetShareUrl(Java.Lang.String url)
         {
-            string shareUrl = url.ToString();
+            string shareUrl = (url?.ToString()) ?? "";
             if (_webView == null || shareUrl.IsEmpty()) return;
             if(shareUrl.Contains("://"))
             {
