@@ -248,9 +248,7 @@ namespace Android.Webkit
             if (parts.Count == 0) return;
             var nameValue = parts[0].Split(new[] { '=' }, 2);
             // As in the platform's store, a cookie with no '=' has an empty name and that text as its value.
-            var cookie = nameValue.Length > 1 ? new StoredCookie { Name = nameValue[0].Trim(), Value = nameValue[1].Trim() } : new StoredCookie { Name = "", Value = nameValue[0].Trim() };
-            cookie.Domain = HostOf(url);
-            cookie.Path = "/";
+            var cookie = new StoredCookie { Name = nameValue.Length > 1 ? nameValue[0].Trim() : "", Value = nameValue[nameValue.Length - 1].Trim(), Domain = HostOf(url), Path = "/" };
             foreach (var attribute in parts.Skip(1))
             {
                 var kv = attribute.Split(new[] { '=' }, 2);
